@@ -524,7 +524,7 @@ namespace OblaTo
                 var shapePath = "shapes/" + ShapeFolder + "/lid-" + stack.Attributes.GetString("jarLid", "tin") + ".json";
                 // A missing lid shape leaves the sealed jar drawn without a lid instead of
                 // failing.
-                var lidShape = Shape.TryGet(capi, new AssetLocation(Code.Domain, shapePath));
+                var lidShape = Vintagestory.API.Common.Shape.TryGet(capi, new AssetLocation(Code.Domain, shapePath));
                 if (lidShape != null)
                 {
                     capi.Tesselator.TesselateShape(this, lidShape, out var lidMesh);
