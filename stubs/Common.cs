@@ -23,7 +23,6 @@ namespace Vintagestory.API.Common
 
     public interface ICoreAPI
     {
-        EnumAppSide Side { get; }
         IWorldAccessor World { get; }
         void RegisterBlockClass(string className, Type blockType);
         void RegisterBlockEntityClass(string className, Type blockEntityType);

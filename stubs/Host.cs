@@ -21,6 +21,7 @@ namespace Vintagestory.API
     {
         public static string AssetsDir => Path.Combine(AppContext.BaseDirectory, "assets");
 
+        private static readonly JsonLoadSettings Comments = new JsonLoadSettings { CommentHandling = CommentHandling.Ignore };
         private readonly Dictionary<string, Type> blockClasses = new Dictionary<string, Type>();
         private readonly Dictionary<string, Type> blockEntityClasses = new Dictionary<string, Type>();
         private readonly Dictionary<AssetLocation, CollectibleObject> collectibles = new Dictionary<AssetLocation, CollectibleObject>();
@@ -45,7 +46,7 @@ namespace Vintagestory.API
                 string domain = Path.GetFileName(dir);
                 string lang = Path.Combine(dir, "lang", "en.json");
                 if (File.Exists(lang))
-                    foreach (var (key, text) in JObject.Parse(File.ReadAllText(lang))) Lang.Entries[domain + ":" + key] = (string)text;
+                    foreach (var (key, text) in JObject.Parse(File.ReadAllText(lang), Comments)) Lang.Entries[domain + ":" + key] = (string)text;
                 Load(dir, domain, "blocktypes");
                 Load(dir, domain, "itemtypes");
             }
@@ -58,7 +59,7 @@ namespace Vintagestory.API
             if (!Directory.Exists(Path.Combine(dir, kind))) return;
             foreach (var file in Directory.GetFiles(Path.Combine(dir, kind), "*.json"))
             {
-                var token = JToken.Parse(File.ReadAllText(file));
+                var token = JToken.Parse(File.ReadAllText(file), Comments);
                 foreach (var type in token is JArray all ? all : new JArray(token))
                 {
                     IEnumerable<(string group, string state)[]> variants = new[] { new (string, string)[0] };
