@@ -53,7 +53,7 @@ namespace Vintagestory.API.Client
         public int RenderPassCount;
         public byte[] XyzFaces;
         public int XyzFacesCount;
-        public byte[] ClimateColorMapIds, SeasonColorMapIds;
+        public byte[] ClimateColorMapIds;
         public bool[] FrostableBits;
         public int ColorMapIdsCount;
 
@@ -76,10 +76,7 @@ namespace Vintagestory.API.Client
         public void AddRenderPass(short renderPass) => RenderPasses = Put(RenderPasses, RenderPassCount++, renderPass);
         public void AddXyzFace(byte face) => XyzFaces = Put(XyzFaces, XyzFacesCount++, face);
         public void AddColorMapIndex(int climateMapIndex, int seasonMapIndex)
-        {
-            ClimateColorMapIds = Put(ClimateColorMapIds, ColorMapIdsCount, (byte)climateMapIndex);
-            SeasonColorMapIds = Put(SeasonColorMapIds, ColorMapIdsCount++, (byte)seasonMapIndex);
-        }
+            => ClimateColorMapIds = Put(ClimateColorMapIds, ColorMapIdsCount++, (byte)climateMapIndex);
         public void AddColorMapIndex(int climateMapIndex, int seasonMapIndex, bool frostable)
         {
             FrostableBits = Put(FrostableBits, ColorMapIdsCount, frostable);

@@ -74,7 +74,7 @@ namespace Vintagestory.API.Datastructures
     // A read view over JSON; the indexer never gives null, missing values give the default.
     public class JsonObject
     {
-        public readonly JToken Token;
+        private readonly JToken Token;
         public JsonObject(JToken token) { Token = token; }
 
         public JsonObject this[string key] => new JsonObject((Token as JObject)?[key]);
