@@ -331,9 +331,9 @@ namespace OblaTo
                 if (IsCrockable(src))
                 {
                     // MovedQuantity is the real number of items poured, which can be less than the
-                    // stack offered.
+                    // quantity requested.
                     op.MovedQuantity = FillWithItems(op.World ?? api.World, op.SinkSlot, op.SourceSlot,
-                        src.StackSize);
+                        op.RequestedQuantity);
                     return;
                 }
             }

@@ -82,7 +82,10 @@ public class JarTests
         Assert.Equal(4, Assert.Single(Block(jar).GetNonEmptyContents(Server, jar.Itemstack)).StackSize);
         Assert.Equal(2.5f, Attrs(jar).GetFloat("quantityServings"));
 
-        Assert.Equal(14, Slot(Server, Carrot, 20).TryPutInto(Server, jar, 20));
+        var more = Slot(Server, Carrot, 20);
+        Assert.Equal(1, more.TryPutInto(Server, jar, 1));
+        Assert.Equal((19, 2.75f), (more.StackSize, Attrs(jar).GetFloat("quantityServings")));
+        Assert.Equal(13, more.TryPutInto(Server, jar, 20));
         Assert.Equal(6f, Attrs(jar).GetFloat("quantityServings"));
     }
 
