@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Vintagestory.API;
-using ModJson = Vintagestory.API.Datastructures.JsonObject;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -130,7 +129,7 @@ namespace OblaTo
             // Runs on the server only and only for a stack owned by this exact block; a stack that
             // was already swapped to another variant is left alone here.
             if (world == null || world.Side != EnumAppSide.Server || stack == null
-                || (object)stack.Collectible != this) return;
+                || stack.Collectible != this) return;
 
             bool filled = !IsEmpty(stack);
             bool sealed_ = stack.Attributes.GetBool("sealed");
