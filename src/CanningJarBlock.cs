@@ -154,8 +154,8 @@ namespace OblaTo
             UpdateState(world, inslot);
 
             // after a state swap the stack belongs to another variant: let that block handle it
-            if (inslot.Itemstack?.Collectible is CanningJarBlock jam && !ReferenceEquals(jam, this))
-                return jam.UpdateAndGetTransitionStates(world, inslot);
+            if (inslot.Itemstack?.Collectible is CanningJarBlock variantBlock && !ReferenceEquals(variantBlock, this))
+                return variantBlock.UpdateAndGetTransitionStates(world, inslot);
 
             return base.UpdateAndGetTransitionStates(world, inslot);
         }
@@ -198,7 +198,7 @@ namespace OblaTo
         }
 
         // client-side ingame error with a translated message
-        private void NotEmptyError(string code, string langKey)
+        private void ShowIngameError(string code, string langKey)
         {
             (api as ICoreClientAPI)?.TriggerIngameError(this, code, Lang.Get(langKey));
         }
@@ -289,12 +289,12 @@ namespace OblaTo
                     // A lid merges one at a time, and only into a jar that is full and unsealed;
                     // otherwise the client shows an error and nothing merges.
                     if (IsFullAndUnsealed(sinkStack)) return 1;
-                    NotEmptyError("jaremptyorsealed", "oblato:ingameerror-jar-empty-or-sealed");
+                    ShowIngameError("jaremptyorsealed", "oblato:ingameerror-jar-empty-or-sealed");
                     return 0;
                 }
                 if (IsFatSeal(sourceStack))
                 {
-                    NotEmptyError("jarneedslid", "oblato:ingameerror-jar-needs-lid");
+                    ShowIngameError("jarneedslid", "oblato:ingameerror-jar-needs-lid");
                     return 0;
                 }
                 // Reports how much food the jar could take now, limited by the source stack size.
@@ -366,14 +366,14 @@ namespace OblaTo
                 }
                 else
                 {
-                    NotEmptyError("jaremptyorsealed", "oblato:ingameerror-jar-empty-or-sealed");
+                    ShowIngameError("jaremptyorsealed", "oblato:ingameerror-jar-empty-or-sealed");
                 }
                 // Returning true claims the click, so the base crock handling does not also run.
                 return true;
             }
             if (IsFatSeal(heldStack))
             {
-                NotEmptyError("jarneedslid", "oblato:ingameerror-jar-needs-lid");
+                ShowIngameError("jarneedslid", "oblato:ingameerror-jar-needs-lid");
                 return true;
             }
             if (IsCrockable(heldStack))
@@ -382,7 +382,7 @@ namespace OblaTo
                 // for the server.
                 if (RoomFor(api.World, slot.Itemstack, heldStack) <= 0)
                 {
-                    NotEmptyError("jarfullorother", "oblato:ingameerror-jar-full-or-other");
+                    ShowIngameError("jarfullorother", "oblato:ingameerror-jar-full-or-other");
                     return true;
                 }
                 if (api.World.Side == EnumAppSide.Server)
