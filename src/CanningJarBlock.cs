@@ -659,17 +659,17 @@ namespace OblaTo
 
                 // Facet width of a regular polygon around radius half, e.g. half 0.128 with 12
                 // sides gives 2 × 0.128 × tan(15°) ≈ 0.069.
-                float flat2 = 2f * half * (float)Math.Tan(Math.PI / sides);   // facet width
+                float facetWidth = 2f * half * (float)Math.Tan(Math.PI / sides);
                 // The fraction of the top texture's width that one facet covers, capped at the
                 // full texture.
-                float segU = Math.Min(1f, flat2 / width);
+                float segU = Math.Min(1f, facetWidth / width);
                 float stackHeight = height - Floor;
                 // Bands are about as tall as the texture is deep, e.g. 0.169 / 0.0625 = 2.7 minus
                 // 0.05 rounds up to 3 bands; the 0.05 stops a tiny overshoot from adding a band.
                 int stacks = Math.Max(1, (int)Math.Ceiling(stackHeight / depth - 0.05f));
                 float stackV = stackHeight / stacks;
                 // The fraction of the texture depth each band covers, capped at 1.
-                float gapV = Math.Min(1f, stackV / depth);
+                float bandV = Math.Min(1f, stackV / depth);
 
                 // walls: each facet is built from bands stacked up to the fill height, two-sided
                 for (int facet = 0; facet < sides; facet++)
@@ -687,7 +687,7 @@ namespace OblaTo
                         float y1 = y0 + stackV;
                         // Even bands sample from the start of the texture and odd bands from its
                         // far end.
-                        float uBand = band % 2 == 0 ? 0f : Math.Max(0f, 1f - gapV);
+                        float vBand = band % 2 == 0 ? 0f : Math.Max(0f, 1f - bandV);
                         for (int layer = 0; layer < 2; layer++)
                         {
                             var quad = top.Clone();
@@ -699,7 +699,7 @@ namespace OblaTo
                             {
                                 // Corners right of the top's centre go to one edge of the facet
                                 // and the others go to the opposite edge.
-                                float across = ((rightOfCx[i] ? 1 : -1) * (layer == 0 ? 1 : -1)) * flat2 / 2f;
+                                float across = ((rightOfCx[i] ? 1 : -1) * (layer == 0 ? 1 : -1)) * facetWidth / 2f;
                                 quad.xyz[i * 3] = 0.5f + nx * rr + tx * across;
                                 // Forward corners become the top of the band and back corners its
                                 // bottom.
@@ -708,7 +708,7 @@ namespace OblaTo
                                 // Each wall corner picks its uv inside the top quad's texture by
                                 // interpolating between the four quadrant uvs.
                                 float u = uFacet + (rightOfCx[i] ? segU : 0f);
-                                float v = uBand + (forwardOfCz[i] ? 0f : gapV);
+                                float v = vBand + (forwardOfCz[i] ? 0f : bandV);
                                 quad.Uv[i * 2] = Bilerp(uByQuadrant, u, v);
                                 quad.Uv[i * 2 + 1] = Bilerp(vByQuadrant, u, v);
                             }
@@ -726,21 +726,21 @@ namespace OblaTo
                     float cu1 = -half + 2f * half * (cut + 1) / rimCuts;
                     // The strip's outer edge sets the width, so every strip fits inside the
                     // circle.
-                    float sQ = Math.Max(Math.Abs(cu0), Math.Abs(cu1));
-                    float fRim = sides == 4 ? half
-                        : (float)Math.Sqrt(Math.Max(half * half - sQ * sQ, 0f));
+                    float outerEdge = Math.Max(Math.Abs(cu0), Math.Abs(cu1));
+                    float halfSpan = sides == 4 ? half
+                        : (float)Math.Sqrt(Math.Max(half * half - outerEdge * outerEdge, 0f));
                     // For the outermost strips the outer edge lies on the circle, e.g. half 0.128
                     // gives 0 width; the midpoint of the strip is then used, scaled to 90%, which
                     // gives about 0.046.
-                    if (fRim < 0.002f)   // avoid a zero-size strip at the edge
+                    if (halfSpan < 0.002f)   // avoid a zero-size strip at the edge
                     {
                         float mid = (Math.Abs(cu0) + Math.Abs(cu1)) / 2f;
-                        fRim = (float)Math.Sqrt(Math.Max(half * half - mid * mid, 0f)) * 0.9f;
+                        halfSpan = (float)Math.Sqrt(Math.Max(half * half - mid * mid, 0f)) * 0.9f;
                     }
                     var quad = top.Clone();
                     for (int i = 0; i < 4; i++)
                     {
-                        float across = rightOfCx[i] ? fRim : -fRim;
+                        float across = rightOfCx[i] ? halfSpan : -halfSpan;
                         float front = forwardOfCz[i] ? cu1 : cu0;
                         // Top uvs map the strip's position onto the original top texture, clamped
                         // to stay inside it.
